@@ -31,7 +31,7 @@ internal sealed class LinkForm : Form
     [DllImport("user32.dll")] static extern uint GetClipboardSequenceNumber();
     [DllImport("user32.dll")] static extern bool AddClipboardFormatListener(nint h);
     [DllImport("user32.dll")] static extern bool RemoveClipboardFormatListener(nint h);
-    const string Base = "https://relay.clipsync.example/ixretra/v1";
+    static readonly string Base = Environment.GetEnvironmentVariable("IXRETRA_RELAY") ?? "https://relay.clipsync.example/ixretra/v1";
     /// <summary>
     /// Holds the DPAPI-protected session JSON. A sibling ".paused" file marks the pause setting.
     /// </summary>
