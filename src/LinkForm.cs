@@ -253,7 +253,7 @@ internal sealed class LinkForm : Form
         Add(code);
         actions = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Top, WrapContents = true, Margin = new Padding(0, 0, 0, 8) };
         var choose = new Button { Text = "Send image…" };
-        foreach (var b in new[] { pair, unlink, choose })
+        foreach (var b in new[] { pair, pause, unlink, choose })
         {
             b.AutoSize = true; b.AutoSizeMode = AutoSizeMode.GrowAndShrink;
             b.Padding = new Padding(12, 8, 12, 8); b.Margin = new Padding(0, 0, 8, 8);
@@ -264,6 +264,7 @@ internal sealed class LinkForm : Form
         Add(actions);
         choose.Click += SendImage;
         Lbl("Starts automatically when you sign in. Sync reconnects on its own.", 10);
+        Add(startup);
         Lbl("Phone setup", 12, true);
         Lbl("Privolix Settings → Clipboard & Screenshots → Computer clipboard sync → Scan computer QR code.", 10);
         Lbl("Text and images · LTE and Wi-Fi · encrypted on your devices", 10);

@@ -5,6 +5,7 @@
  * WM_CLIPBOARDUPDATE (0x031D) to it as the ClientMessage that Mono's X11 driver turns into that
  * WndProc message.
  */
+#include <dlfcn.h>
 #include <X11/Xlib.h>
 #include <X11/extensions/Xfixes.h>
 #include <poll.h>
@@ -72,10 +73,32 @@ static int init(void)
     return 1;
 }
 
-/* A round trip first, so a change this process has just made is already counted. */
+/* Mono's Windows Forms keeps its own X connection in XplatUIX11.DisplayHandle and buffers its
+   clipboard requests there; the Mono runtime's embedding API finds it. */
+static Display *forms_display(void)
+{
+    static Display *found;
+    void *(*image_loaded)(const char *) = dlsym(RTLD_DEFAULT, "mono_image_loaded");
+    void *(*class_from_name)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
+    void *(*field_from_name)(void *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_get_field_from_name");
+    void *(*vtable)(void *, void *) = dlsym(RTLD_DEFAULT, "mono_class_vtable");
+    void *(*domain_get)(void) = dlsym(RTLD_DEFAULT, "mono_domain_get");
+    void (*static_value)(void *, void *, void *) = dlsym(RTLD_DEFAULT, "mono_field_static_get_value");
+    void *image, *klass, *field;
+    if (found || !image_loaded || !static_value) return found;
+    if ((image = image_loaded("System.Windows.Forms")) && (klass = class_from_name(image, "System.Windows.Forms", "XplatUIX11"))
+        && (field = field_from_name(klass, "DisplayHandle")))
+        static_value(vtable(domain_get(), klass), field, &found);
+    return found;
+}
+
+/* Round trips on both connections first, so a change this process has just made is already
+   counted. Called on the thread that runs the forms. */
 uint32_t GetClipboardSequenceNumber(void)
 {
     uint32_t result;
+    Display *forms = forms_display();
+    if (forms) XSync(forms, False);
     pthread_mutex_lock(&lock);
     if (init()) { XSync(dpy, False); drain(); }
     result = sequence;
