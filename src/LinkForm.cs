@@ -438,6 +438,8 @@ internal sealed class LinkForm : Form
                 var m = await Api($"/messages?after={cursor}", s, null, ct);
                 if (session != s) continue;
                 backoff = 500;
+                // Set before the packet is opened, so a failure's status stays until the next answer.
+                if (!paused) SetStatus("Connected · LTE and Wi-Fi");
                 peerVersion = m.TryGetProperty("peerVersion", out var pv) ? pv.GetInt32() : peerVersion;
                 if (m.GetProperty("packet").ValueKind != JsonValueKind.Null)
                     try
@@ -474,7 +476,6 @@ internal sealed class LinkForm : Form
                 // The cursor moves past this message even when decryption or the clipboard write
                 // failed, so a bad packet is not fetched again.
                 cursor = m.GetProperty("seq").GetInt64();
-                if (!paused) SetStatus("Connected · LTE and Wi-Fi");
             }
             catch (UnauthorizedAccessException) { if (s != null) LostLink(s); }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }

@@ -23,6 +23,7 @@ public sealed class Harness : IDisposable
     readonly Process relay;
     readonly int relayPort;
     TcpListener? front;
+    readonly List<TcpClient> open = [];
     readonly int frontPort;
     public readonly string Relay;
     SynchronizationContext? ui;
@@ -60,6 +61,7 @@ public sealed class Harness : IDisposable
     public void Online(bool online)
     {
         front?.Stop(); front = null;
+        lock (open) { open.ForEach(c => c.Close()); open.Clear(); }
         if (!online) return;
         var listener = front = new TcpListener(IPAddress.Loopback, frontPort);
         listener.Start();
@@ -70,6 +72,7 @@ public sealed class Harness : IDisposable
                 TcpClient client;
                 try { client = await listener.AcceptTcpClientAsync(); } catch { return; }
                 var server = new TcpClient(); await server.ConnectAsync(IPAddress.Loopback, relayPort);
+                lock (open) open.AddRange([client, server]);
                 _ = client.GetStream().CopyToAsync(server.GetStream()).ContinueWith(_ => server.Client.Shutdown(SocketShutdown.Send));
                 _ = server.GetStream().CopyToAsync(client.GetStream()).ContinueWith(_ => client.Close());
             }
@@ -110,7 +113,7 @@ public sealed class Harness : IDisposable
         Until(() => (dialog = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is not LinkForm && f.Visible))) != null, "a dialog");
         return Ui(() =>
         {
-            var text = string.Join("\n", All(dialog!).Select(c => c.Text));
+            var text = dialog!.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) + string.Join("\n", All(dialog).Select(c => c.Text));
             if (fileName != null) All(dialog!).OfType<ComboBox>().First(c => c.Enabled && c.DropDownStyle == ComboBoxStyle.DropDown).Text = fileName;
             All(dialog!).OfType<Button>().First(b => b.Text.Replace("&", "") == button).PerformClick();
             return text;
@@ -139,12 +142,19 @@ public sealed class Harness : IDisposable
         return (form, phone);
     }
 
-    public static string Clipboard(string? set = null)
+    /// <summary>Copies text as another program would (xsel offers only text targets).</summary>
+    public static void Clipboard(string text)
     {
-        var xsel = Process.Start(new ProcessStartInfo("xsel", set == null ? "-b -o" : "-b -i") { UseShellExecute = false, RedirectStandardInput = set != null, RedirectStandardOutput = set == null })!;
-        if (set != null) { xsel.StandardInput.Write(set); xsel.StandardInput.Close(); xsel.WaitForExit(); return set; }
-        var text = xsel.StandardOutput.ReadToEnd(); xsel.WaitForExit(); return text;
+        var xsel = Process.Start(new ProcessStartInfo("xsel", "-b -i") { UseShellExecute = false, RedirectStandardInput = true })!;
+        xsel.StandardInput.Write(text); xsel.StandardInput.Close(); xsel.WaitForExit();
     }
+    /// <summary>Reads the X clipboard as another program would.</summary>
+    public static byte[] Read(string target = "UTF8_STRING")
+    {
+        var xclip = Process.Start(new ProcessStartInfo("xclip", $"-o -selection clipboard -t {target}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })!;
+        var memory = new MemoryStream(); xclip.StandardOutput.BaseStream.CopyTo(memory); xclip.WaitForExit(); return memory.ToArray();
+    }
+    public static string Clipboard() => Encoding.UTF8.GetString(Read());
 
     public static async Task<(int Status, JsonElement Body)> Call(string url, string? token, object? body)
     {
