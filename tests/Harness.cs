@@ -173,9 +173,10 @@ sealed class Phone(Harness harness, string id, string key, string token)
     public readonly string Id = id, Key = key, Token = token;
     long cursor;
 
+    static Dictionary<string, string> Query(string link) => new Uri(link).Query.TrimStart('?').Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
     public static (int Status, string? Token) TryClaim(Harness harness, string link)
     {
-        var q = new Uri(link).Query.TrimStart('?').Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
+        var q = Query(link);
         var (status, body) = Harness.Call(harness.Relay + "/claim", null, new { id = q["id"], code = q["code"] }).Result;
         return (status, status == 200 ? body.GetProperty("token").GetString() : null);
     }
@@ -183,7 +184,7 @@ sealed class Phone(Harness harness, string id, string key, string token)
     {
         var (status, token) = TryClaim(harness, link);
         Assert.Equal(200, status);
-        var q = new Uri(link).Query.TrimStart('?').Split('&').Select(p => p.Split('=')).ToDictionary(p => p[0], p => p[1]);
+        var q = Query(link);
         return new Phone(harness, q["id"], q["key"], token!);
     }
     public int Call(string path, object? body = null) => Harness.Call(harness.Relay + path, Token, body).Result.Status;

@@ -188,6 +188,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
     public void StartWithWindowsBoxWritesTheRunEntry()
     {
         var form = h.Start();
+        h.WaitStatus(form, Scan);
         var box = h.Find<CheckBox>(form, c => c.Text == "Start with Windows");
         h.Ui(() => box.Checked = false);
         Assert.Null(Harness.RunEntry());
