@@ -11,7 +11,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Win32;
 
-
 namespace IxreTra.Tests;
 
 public sealed class Harness : IDisposable
@@ -79,7 +78,7 @@ public sealed class Harness : IDisposable
         });
     }
 
-    public void Dispose() { relay.Kill(); front?.Stop(); }
+    public void Dispose() { relay.Kill(); Online(false); Directory.Delete(Root, true); }
 
     /// <summary>Runs f on the forms' thread and returns its result.</summary>
     public T Ui<T>(Func<T> f)
