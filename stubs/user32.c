@@ -78,6 +78,7 @@ static int init(void)
 static Display *forms_display(void)
 {
     static Display *found;
+    if (found) return found;
     void *(*image_loaded)(const char *) = dlsym(RTLD_DEFAULT, "mono_image_loaded");
     void *(*class_from_name)(void *, const char *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_from_name");
     void *(*field_from_name)(void *, const char *) = dlsym(RTLD_DEFAULT, "mono_class_get_field_from_name");
@@ -85,7 +86,7 @@ static Display *forms_display(void)
     void *(*domain_get)(void) = dlsym(RTLD_DEFAULT, "mono_domain_get");
     void (*static_value)(void *, void *, void *) = dlsym(RTLD_DEFAULT, "mono_field_static_get_value");
     void *image, *klass, *field;
-    if (found || !image_loaded || !static_value) return found;
+    if (!image_loaded || !static_value) return NULL;
     if ((image = image_loaded("System.Windows.Forms")) && (klass = class_from_name(image, "System.Windows.Forms", "XplatUIX11"))
         && (field = field_from_name(klass, "DisplayHandle")))
         static_value(vtable(domain_get(), klass), field, &found);

@@ -23,6 +23,12 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         h.Press(form, "Send image…");
         return answer;
     }
+    /// <summary>The phone sends a text and it lands on the X clipboard.</summary>
+    static void Deliver(Phone phone, string text)
+    {
+        phone.Send(new ClipboardPayload(text));
+        Harness.Until(() => Harness.Clipboard() == text, $"\"{text}\" from the phone on the X clipboard");
+    }
     string Link(LinkForm form) => h.Ui(() => h.Find<TextBox>(form, _ => true).Text);
     PictureBox Qr(LinkForm form) => h.Find<PictureBox>(form, p => p.Width > 100);
 
@@ -39,15 +45,13 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         Assert.Equal(link, zbar.StandardOutput.ReadToEnd().Trim());
         // Pressing again before the phone claims revokes the old link first.
         h.Press(form, "Create pairing QR code");
-        Harness.Until(() => Link(form) != link && Status(form).Contains(Scan), "a new code");
+        Harness.Until(() => Link(form) != link && h.Status(form).Contains(Scan), "a new code");
         Assert.Equal(403, Phone.TryClaim(h, link).Status);
         Phone.Claim(h, Link(form));
         h.WaitStatus(form, Connected);
         Assert.True(h.Ui(() => Qr(form).Image == null && !h.Find<TextBox>(form, _ => true).Visible));
         h.Exit(form);
     }
-
-    string Status(LinkForm form) => h.Status(form);
 
     [Fact]
     public void UnclaimedCodeExpires()
@@ -80,8 +84,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
     public void ReceivesTextAndImagesAndSkipsBadPackets()
     {
         var (form, phone) = h.Paired();
-        phone.Send(new ClipboardPayload("from the phone"));
-        Harness.Until(() => Harness.Clipboard() == "from the phone", "the phone's text on the X clipboard");
+        Deliver(phone, "from the phone");
         Assert.Null(phone.Next(5));
         // Mono offers a received bitmap to other programs as BITMAP, and the "PNG" format as a
         // serialized MemoryStream.
@@ -98,8 +101,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         var packet = System.Text.Json.JsonSerializer.SerializeToElement(Crypto.Encrypt(phone.Key, phone.Id + ":image:v2", json));
         phone.SendPacket(new { nonce = packet.GetProperty("nonce").GetString(), ciphertext = packet.GetProperty("ciphertext").GetString(), kind = "image", version = 2 });
         h.WaitStatus(form, "Unsupported or oversized clipboard image");
-        phone.Send(new ClipboardPayload("after the bad ones"));
-        Harness.Until(() => Harness.Clipboard() == "after the bad ones", "the next packet");
+        Deliver(phone, "after the bad ones");
         h.Exit(form);
     }
 
@@ -202,11 +204,10 @@ public class JobTests(Harness h) : IClassFixture<Harness>
     {
         var (form, phone) = h.Paired();
         h.Exit(form);
-        Assert.DoesNotContain(phone.Key, System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(Harness.LinkFile)));
+        Assert.DoesNotContain(phone.Key, Encoding.UTF8.GetString(File.ReadAllBytes(Harness.LinkFile)));
         form = h.Start(fresh: false);
         h.WaitStatus(form, Connected);
-        phone.Send(new ClipboardPayload("after the restart"));
-        Harness.Until(() => Harness.Clipboard() == "after the restart", "the phone's text");
+        Deliver(phone, "after the restart");
         h.Exit(form);
 
         File.WriteAllText(Harness.LinkFile, "unreadable");
@@ -231,8 +232,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         h.WaitStatus(form, Connected);
         Assert.False(h.Ui(() => form.Visible));
         Assert.EndsWith("\" --background", Harness.RunEntry());
-        phone.Send(new ClipboardPayload("to the hidden window"));
-        Harness.Until(() => Harness.Clipboard() == "to the hidden window", "the phone's text");
+        Deliver(phone, "to the hidden window");
         h.Exit(form);
     }
 
@@ -290,8 +290,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         Assert.Equal(new Size(2560, 1440), SizeOf(phone.Receive().Png!));
 
         phone.Version(3);
-        phone.Send(new ClipboardPayload("tells the computer the version"));
-        Harness.Until(() => Harness.Clipboard() == "tells the computer the version", "the phone's text");
+        Deliver(phone, "tells the computer the version");
         var photo = new Bitmap(900, 900);
         var random = new Random(1);
         for (int y = 0; y < 900; y++) for (int x = 0; x < 900; x++) photo.SetPixel(x, y, Color.FromArgb(x / 4 + random.Next(24), y / 4 + random.Next(24), 90 + random.Next(24)));
@@ -311,8 +310,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
     public void ReceivedPayloadIsDroppedWhenALocalCopyCameMeanwhile()
     {
         var (form, phone) = h.Paired();
-        phone.Send(new ClipboardPayload("first"));
-        Harness.Until(() => Harness.Clipboard() == "first", "the phone's text");
+        Deliver(phone, "first");
         // The computer is now waiting on its next fetch; a local copy comes in before the answer.
         Harness.Clipboard("local copy");
         Assert.Equal("local copy", phone.Receive().Text);
