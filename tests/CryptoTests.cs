@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace IxreTra.Tests;
 
-/// <summary>The rules of src/Program.cs: sealing and opening packets and the image checks.</summary>
+/// <summary>The rules of src/Crypto.cs: sealing and opening packets and the image checks.</summary>
 public class CryptoTests
 {
     static readonly string Key = Crypto.Url(Enumerable.Range(1, 32).Select(i => (byte)i).ToArray());
