@@ -7,16 +7,9 @@
  * checks any opened image again, so both sides must share the key and id.
  */
 using System.IO;
-using System.IO.Pipes;
-using System.Net.Http;
-using System.Net.Http.Headers;
-using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Microsoft.Win32;
-
-#pragma warning disable CS8321, CS0169, CS0414, CA1416
 
 namespace IxreTra;
 record ClipboardPayload(string? Text = null, byte[]? Png = null, string Mime = "image/png")
