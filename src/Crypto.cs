@@ -39,7 +39,7 @@ static class Crypto
         if (mime=="image/png") { ClipboardPayload.ValidatePng(b); return; }
         // Anything not PNG must be JPEG, begin with the start-of-image marker and stay within 4
         // MiB.
-        if (mime!="image/jpeg"||b.Length<4||b.Length>4*1024*1024||b[0]!=0xff||b[1]!=0xd8) throw new InvalidDataException();
+        if (mime!="image/jpeg"||b.Length<4||b.Length>ClipboardPayload.MaxImage||b[0]!=0xff||b[1]!=0xd8) throw new InvalidDataException();
         int i=2;
         // Walks marker segments until a frame header supplies the dimensions; reaching scan data,
         // end of image or the buffer end first is rejected.

@@ -327,7 +327,7 @@ internal sealed class LinkForm : Form
         if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized) throw new UnauthorizedAccessException();
         response.EnsureSuccessStatusCode();
         var raw = await response.Content.ReadAsByteArrayAsync(ct);
-        if (raw.Length > 8 * 1024 * 1024) throw new InvalidDataException();
+        if (raw.Length > ClipboardPayload.MaxResponse) throw new InvalidDataException();
         return JsonDocument.Parse(raw).RootElement.Clone();
     }
     void LoadSession()
@@ -568,9 +568,9 @@ internal sealed class LinkForm : Form
                             quality.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 90L);
                             var codec = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders().First(x => x.FormatID == System.Drawing.Imaging.ImageFormat.Jpeg.Guid);
                             scaled.Save(jpeg, codec, quality);
-                            if (jpeg.Length < bytes.Length * 0.55 && jpeg.Length <= 4 * 1024 * 1024) return new ClipboardPayload(null, jpeg.ToArray(), "image/jpeg");
+                            if (jpeg.Length < bytes.Length * 0.55 && jpeg.Length <= ClipboardPayload.MaxImage) return new ClipboardPayload(null, jpeg.ToArray(), "image/jpeg");
                         }
-                        if (bytes.Length <= 4 * 1024 * 1024) { ClipboardPayload.ValidatePng(bytes); return new ClipboardPayload(null, bytes, "image/png"); }
+                        if (bytes.Length <= ClipboardPayload.MaxImage) { ClipboardPayload.ValidatePng(bytes); return new ClipboardPayload(null, bytes, "image/png"); }
                         // The image keeps shrinking until the PNG fits in 4 MiB, and it fails once
                         // the longest side is 512 pixels or less.
                         if (Math.Max(scaled.Width, scaled.Height) <= 512) throw new InvalidDataException();
