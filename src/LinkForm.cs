@@ -610,7 +610,7 @@ internal sealed class LinkForm : Form
         {
             while (await outgoing.Reader.WaitToReadAsync(ct))
             {
-                if (!outgoing.Reader.TryRead(out var text)) continue;
+                if (!outgoing.Reader.TryRead(out var payload)) continue;
                 var s = session;
                 // A payload taken while unlinked or paused is dropped and not kept for later.
                 if (s is null || !paired || paused) continue;
@@ -620,10 +620,10 @@ internal sealed class LinkForm : Form
                 var until = DateTime.UtcNow.AddMinutes(1);
                 while (DateTime.UtcNow < until && !ct.IsCancellationRequested && session == s && !paused)
                 {
-                    if (outgoing.Reader.TryRead(out var newer)) text = newer;
+                    if (outgoing.Reader.TryRead(out var newer)) payload = newer;
                     try
                     {
-                        await Api("/messages", s, new { packet = Crypto.EncryptPayload(s.Key, s.Id, text, peerVersion) }, ct);
+                        await Api("/messages", s, new { packet = Crypto.EncryptPayload(s.Key, s.Id, payload, peerVersion) }, ct);
                         break;
                     }
                     catch (UnauthorizedAccessException) { LostLink(s); break; }
