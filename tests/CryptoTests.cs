@@ -68,7 +68,7 @@ public class CryptoTests
     {
         Crypto.ValidateImage(Jpeg(4000, 4000), "image/jpeg");
         Crypto.ValidateImage(Encode(ImageFormat.Jpeg), "image/jpeg");
-        foreach (var bad in new byte[][] { Jpeg(4001, 4000), Jpeg(8193, 1), Jpeg(0, 8), Jpeg(8, 8).Skip(2).ToArray(), [0xff, 0xd8, 0xff, 0xd9, 0, 0], [.. Jpeg(8, 8), .. new byte[4 * 1024 * 1024]] })
+        foreach (var bad in new byte[][] { Jpeg(4001, 4000), Jpeg(8193, 1), Jpeg(0, 8), Jpeg(8, 8).Skip(2).ToArray(), [0xff, 0xd8, 0xff, 0xd9, 0, 0], [.. Jpeg(8, 8), .. new byte[ClipboardPayload.MaxImage]] })
             Assert.Throws<InvalidDataException>(() => Crypto.ValidateImage(bad, "image/jpeg"));
         Assert.Throws<InvalidDataException>(() => Crypto.ValidateImage(Jpeg(8, 8), "image/gif"));
     }

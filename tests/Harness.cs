@@ -100,6 +100,8 @@ public sealed class Harness : IDisposable
     public T Find<T>(Control root, Func<T, bool> match) where T : Control => Ui(() => All(root).OfType<T>().First(match));
     public void Press(Form form, string text) => Ui(() => Find<Button>(form, b => b.Text == text).PerformClick());
     internal string Status(LinkForm form) => Ui(() => string.Join("\n", All(form).OfType<Label>().Select(l => l.Text)));
+    /// <summary>The pairing link in the copyable box.</summary>
+    internal string Link(LinkForm form) => Ui(() => All(form).OfType<TextBox>().First().Text);
     internal void WaitStatus(LinkForm form, string text, int seconds = 25) => Until(() => Status(form).Split('\n').Contains(text), $"status \"{text}\" (now: {Status(form)})", seconds);
 
     /// <summary>Clicks a control that has no PerformClick, as a mouse click would.</summary>
@@ -125,8 +127,9 @@ public sealed class Harness : IDisposable
         return Ui(() => { var f = new LinkForm(background); f.Show(); return f; });
     }
     /// <summary>Ends the form through the tray menu's Exit item.</summary>
-    internal void Exit(LinkForm form) => Ui(() => Tray(form).ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "Exit").PerformClick());
-    internal static NotifyIcon Tray(LinkForm form) => (NotifyIcon)typeof(LinkForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!;
+    internal void Exit(LinkForm form) => TrayMenu(form, "Exit");
+    /// <summary>Clicks an item of the tray icon's menu.</summary>
+    internal void TrayMenu(LinkForm form, string item) => Ui(() => ((NotifyIcon)typeof(LinkForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(form)!).ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == item).PerformClick());
 
     public static string? RunEntry() => Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run")?.GetValue("IxreTra") as string;
 
@@ -135,7 +138,7 @@ public sealed class Harness : IDisposable
     {
         var form = Start();
         WaitStatus(form, "Scan with Privolix · code expires in 5 minutes");
-        var phone = Phone.Claim(this, Find<TextBox>(form, _ => true).Text);
+        var phone = Phone.Claim(this, Link(form));
         phone.Version(phoneVersion);
         WaitStatus(form, "Connected · copy new text to sync");
         return (form, phone);

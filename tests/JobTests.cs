@@ -29,7 +29,6 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         phone.Send(new ClipboardPayload(text));
         Harness.Until(() => Harness.Clipboard() == text, $"\"{text}\" from the phone on the X clipboard");
     }
-    string Link(LinkForm form) => h.Ui(() => h.Find<TextBox>(form, _ => true).Text);
     PictureBox Qr(LinkForm form) => h.Find<PictureBox>(form, p => p.Width > 100);
 
     [Fact]
@@ -37,7 +36,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
     {
         var form = h.Start();
         h.WaitStatus(form, Scan);
-        var link = Link(form);
+        var link = h.Link(form);
         Assert.StartsWith("swydeclip://pair?v=1&id=", link);
         var file = Path.Combine(Harness.Root, "qr.png");
         h.Ui(() => Qr(form).Image!.Save(file, ImageFormat.Png));
@@ -45,9 +44,9 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         Assert.Equal(link, zbar.StandardOutput.ReadToEnd().Trim());
         // Pressing again before the phone claims revokes the old link first.
         h.Press(form, "Create pairing QR code");
-        Harness.Until(() => Link(form) != link && h.Status(form).Contains(Scan), "a new code");
+        Harness.Until(() => h.Link(form) != link && h.Status(form).Contains(Scan), "a new code");
         Assert.Equal(403, Phone.TryClaim(h, link).Status);
-        Phone.Claim(h, Link(form));
+        Phone.Claim(h, h.Link(form));
         h.WaitStatus(form, Connected);
         Assert.True(h.Ui(() => Qr(form).Image == null && !h.Find<TextBox>(form, _ => true).Visible));
         h.Exit(form);
@@ -58,7 +57,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
     {
         var form = h.Start();
         h.WaitStatus(form, Scan);
-        var link = Link(form);
+        var link = h.Link(form);
         h.WaitStatus(form, "QR code expired — create a new one", Harness.CodeLifetime + 5);
         Assert.True(h.Ui(() => Qr(form).Image == null && !h.Find<TextBox>(form, _ => true).Visible));
         Assert.Equal(403, Phone.TryClaim(h, link).Status);
@@ -73,10 +72,10 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         var answer = h.Answer("OK");
         h.Click(Qr(form));
         Assert.Contains("Pairing code copied.", await answer);
-        Assert.Equal(Link(form), Harness.Clipboard());
+        Assert.Equal(h.Link(form), Harness.Clipboard());
         var box = h.Find<TextBox>(form, _ => true);
         h.Click(box);
-        Assert.Equal(Link(form), h.Ui(() => box.SelectedText));
+        Assert.Equal(h.Link(form), h.Ui(() => box.SelectedText));
         h.Exit(form);
     }
 
@@ -130,7 +129,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         h.WaitStatus(form, Scan);
         h.Press(form, "Send image…");
         h.WaitStatus(form, "Link your phone first.");
-        var phone = Phone.Claim(h, Link(form));
+        var phone = Phone.Claim(h, h.Link(form));
         h.WaitStatus(form, Connected);
         var file = Path.Combine(Harness.Root, "pick.png");
         File.WriteAllBytes(file, Encode(new Bitmap(25, 15), ImageFormat.Png));
@@ -243,7 +242,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         h.WaitStatus(form, Scan);
         h.Ui(() => form.Close());
         Assert.False(h.Ui(() => form.Visible || form.IsDisposed));
-        h.Ui(() => Harness.Tray(form).ContextMenuStrip!.Items.Cast<ToolStripItem>().First(i => i.Text == "Open").PerformClick());
+        h.TrayMenu(form, "Open");
         Assert.True(h.Ui(() => form.Visible));
         h.Exit(form);
         Assert.True(h.Ui(() => form.IsDisposed));
@@ -258,7 +257,7 @@ public class JobTests(Harness h) : IClassFixture<Harness>
         h.Online(true);
         h.Press(form, "Create pairing QR code");
         h.WaitStatus(form, Scan);
-        var phone = Phone.Claim(h, Link(form));
+        var phone = Phone.Claim(h, h.Link(form));
         h.WaitStatus(form, Connected);
         h.Online(false);
         h.WaitStatus(form, "Offline — reconnecting");
